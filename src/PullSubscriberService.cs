@@ -136,6 +136,37 @@ namespace VelraTro.Security.Hardware.TuoQiang
         }
 
         /// <summary>
+        /// 接收水表抄表通知
+        /// </summary>
+        [CapSubscribe("ReceiveWatermeterRealtimeByTuoQiang")]
+        public async Task ReceiveWatermeterRealtimeAsync(AsyncResponse<IEnumerable<AsyncWaterReadResponseContent>> response)
+        {
+            IEnumerable<AsyncWaterReadResponseContent> contents = response?.ResponseContent;
+            if (!contents.HasVal()) return;
+
+            foreach (var content in contents)
+            {
+                // Only an id that PullWatermeterRealtimeDataAsync left pending has a channel; the
+                // entry is dropped once its notification is handled.
+                string cacheKey = string.Format(CACHE_KEY_FORMAT, content.Id);
+                string channel = await _cache.GetAsync<string>(cacheKey);
+                if (string.IsNullOrWhiteSpace(channel)) continue;
+                await _cache.RemoveAsync(cacheKey);
+
+                // The first value of the first data entry is the meter's total used amount.
+                string amount = content.Data?.FirstOrDefault()?.Value?.FirstOrDefault();
+                if (!amount.HasVal()) continue;
+
+                await _capPublisher.PublishAsync("WriteWatermeterRealtimeByTuoQiang", new WatermeterLog
+                {
+                    Channel = channel,
+                    TotalUsedAmount = amount.ChangeType<decimal>(),
+                    Time = content.ResolveTime.ChangeType<DateTime>(),
+                });
+            }
+        }
+
+        /// <summary>
         /// 写入水表实时数据
         /// </summary>
         [CapSubscribe("WriteWatermeterRealtimeByTuoQiang")]

@@ -9,6 +9,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Reflection;
 
 namespace Microsoft.Extensions.DependencyInjection
@@ -34,6 +35,27 @@ namespace Microsoft.Extensions.DependencyInjection
             HttpStatusCode.GatewayTimeout
         };
         private static Assembly _thisAssembly;
+
+        /// <summary>
+        /// The plug-in's start: its services, its serializer and binder factory, and the vendor's
+        /// HTTP client, which retries the responses whose status is worth retrying.
+        /// </summary>
+        public static IServiceCollection AddTuoQiang(this IServiceCollection services)
+        {
+            foreach (Type type in ThisTypes())
+            {
+                IEnumerable<Type> serviceTypes = HardwareServiceType.IsAssignableFrom(type) ? new[] { HardwareServiceType } : type.GetInterfaces();
+                foreach (Type serviceType in serviceTypes)
+                {
+                    services.AddScoped(serviceType, type);
+                }
+            }
+            services.TryAddSingleton<VelraTro.Security.Hardware.TuoQiang.Abstractions.IContentSerializer, ContentSerializer>();
+            services.TryAddSingleton<VelraTro.Security.Hardware.TuoQiang.Abstractions.IModelBinderFactory, VelraTro.Security.Hardware.TuoQiang.ModelBinderFactory>();
+            services.AddHttpClient(PullSubscriberService.ProviderName)
+                .AddPolicyHandler(Policy.HandleResult<HttpResponseMessage>(response => httpStatusCodesWorthRetrying.Contains(response.StatusCode)).RetryAsync(3));
+            return services;
+        }
 
         private static Assembly ThisAssembly
         {
