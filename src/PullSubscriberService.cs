@@ -46,7 +46,7 @@ namespace VelraTro.Security.Hardware.TuoQiang
         private static readonly Uri BASE_URL2 = new Uri("http://api2.tqdianbiao.com/Api_v2/");
         /// <summary>
         /// This is static, so the id-to-channel map is shared by every instance for the life of the
-        /// process, and entries are never refreshed or removed.
+        /// process; a found channel is never refreshed, and an id not found is not kept.
         /// </summary>
         private static readonly ConcurrentDictionary<string, Lazy<string>> _IdChannels = new ConcurrentDictionary<string, Lazy<string>>();
 
@@ -300,7 +300,7 @@ namespace VelraTro.Security.Hardware.TuoQiang
             }
 
             // An id missing from the map costs one more list request. If the id is still not
-            // found, a null channel is stored for it and kept.
+            // found, its entry is dropped, so a later lookup asks the vendor again.
             string channel = _IdChannels.GetOrAdd(id, key =>
             {
                 IEnumerable<MeterItem> items = GetIdChannelsAsync(auth).GetAwaiter().GetResult();
@@ -308,7 +308,11 @@ namespace VelraTro.Security.Hardware.TuoQiang
                 return Convert(key, items?.FirstOrDefault(item => item.Id == key)?.Channel);
             }).Value;
 
-            if (string.IsNullOrWhiteSpace(channel)) channel = id;
+            if (string.IsNullOrWhiteSpace(channel))
+            {
+                _IdChannels.TryRemove(id, out _);
+                channel = id;
+            }
             return channel;
         }
 

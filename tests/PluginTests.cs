@@ -126,6 +126,39 @@ namespace VelraTro.Security.Hardware.TuoQiang.Tests
             }
         }
 
+        [Fact]
+        public async Task Meter_missing_from_the_first_list_gets_its_address_at_a_later_pull()
+        {
+            bool listed = false;
+            JsonHandler handler = new JsonHandler(path => path != "/Api/Meter" ? "{\"status\":1,\"data\":[{\"id\":\"3001\",\"c0\":5}]}"
+                : "{\"status\":1,\"data\":[" + (listed ? "{\"id\":\"3001\",\"address\":\"000000003001\"}" : "") + "]}");
+            using (ServiceProvider provider = Host.Build(services => services.AddHttpClient("TuoQiang").ConfigurePrimaryHttpMessageHandler(() => handler)))
+            {
+                VelraTro.CAP.ICapPublisher bus = provider.GetService<VelraTro.CAP.ICapPublisher>();
+                await bus.PublishAsync("PullElectricmeterRealtimeByTuoQiang", "auth");
+                Assert.Equal("3001", ((ElectricmeterLog)(await Host.LogsAsync<IElectricmeterHandle>(provider))[0]).Channel);
+
+                listed = true;
+                await bus.PublishAsync("PullElectricmeterRealtimeByTuoQiang", "auth");
+                Assert.Equal("000000003001", ((ElectricmeterLog)(await Host.LogsAsync<IElectricmeterHandle>(provider, 2))[1]).Channel);
+            }
+        }
+
+        private class JsonHandler : HttpMessageHandler
+        {
+            private readonly Func<string, string> _answer;
+
+            public JsonHandler(Func<string, string> answer)
+            {
+                _answer = answer;
+            }
+
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            {
+                return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(_answer(request.RequestUri.AbsolutePath)) });
+            }
+        }
+
         private class StatusHandler : HttpMessageHandler
         {
             private readonly Queue<HttpStatusCode> _statuses;
