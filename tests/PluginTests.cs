@@ -12,6 +12,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Caching;
 using Microsoft.Extensions.DependencyInjection;
+using VelraTro.CAP;
 using VelraTro.Model;
 using VelraTro.Security.Hardware.TuoQiang.Controllers;
 using VelraTro.Security.Hardware.TuoQiang.Model;
@@ -134,7 +135,7 @@ namespace VelraTro.Security.Hardware.TuoQiang.Tests
                 : "{\"status\":1,\"data\":[" + (listed ? "{\"id\":\"3001\",\"address\":\"000000003001\"}" : "") + "]}");
             using (ServiceProvider provider = Host.Build(services => services.AddHttpClient("TuoQiang").ConfigurePrimaryHttpMessageHandler(() => handler)))
             {
-                VelraTro.CAP.ICapPublisher bus = provider.GetService<VelraTro.CAP.ICapPublisher>();
+                ICapPublisher bus = provider.GetService<ICapPublisher>();
                 await bus.PublishAsync("PullElectricmeterRealtimeByTuoQiang", "auth");
                 Assert.Equal("3001", ((ElectricmeterLog)(await Host.LogsAsync<IElectricmeterHandle>(provider))[0]).Channel);
 
