@@ -48,7 +48,7 @@ namespace VelraTro.Security.Hardware.TuoQiang
         /// This is static, so the id-to-channel map is shared by every instance for the life of the
         /// process; a found channel is never refreshed, and an id not found is not kept.
         /// </summary>
-        private static readonly ConcurrentDictionary<string, Lazy<string>> _IdChannels = new ConcurrentDictionary<string, Lazy<string>>();
+        private static readonly ConcurrentDictionary<string, Lazy<string>> _idChannels = new ConcurrentDictionary<string, Lazy<string>>();
 
         public PullSubscriberService(ILogger<PullSubscriberService> logger, VelraTro.CAP.ICapPublisher capPublisher, IServiceProvider provider, IHttpClientFactory httpClientFactory, ICache cache)
             : base(provider)
@@ -198,7 +198,7 @@ namespace VelraTro.Security.Hardware.TuoQiang
             {
                 ElectricmeterLog model = ConvertHelper.Convert<ElectricmeterLog>(item);
                 //传真实的channel
-                model.Channel = GetChannle(model.Channel, auth);
+                model.Channel = GetChannel(model.Channel, auth);
                 // Each reading is published as its own message, so one failed write does not block
                 // the others.
                 await _capPublisher.PublishAsync("WriteElectricmeterRealtimeByTuoQiang", model);
@@ -282,11 +282,11 @@ namespace VelraTro.Security.Hardware.TuoQiang
             return default;
         }
 
-        private string GetChannle(string id, string auth)
+        private string GetChannel(string id, string auth)
         {
             // The first call on an empty map loads the whole meter list, so later lookups skip the
             // network.
-            if (_IdChannels.Count == 0)
+            if (_idChannels.Count == 0)
             {
                 // This blocks on async code inside the synchronous lookup.
                 IEnumerable<MeterItem> items = GetIdChannelsAsync(auth).GetAwaiter().GetResult();
@@ -294,14 +294,14 @@ namespace VelraTro.Security.Hardware.TuoQiang
                 {
                     foreach (var item in items)
                     {
-                        _IdChannels.TryAdd(item.Id, Convert(item.Id, item.Channel));
+                        _idChannels.TryAdd(item.Id, Convert(item.Id, item.Channel));
                     }
                 }
             }
 
             // An id missing from the map costs one more list request. If the id is still not
             // found, its entry is dropped, so a later lookup asks the vendor again.
-            string channel = _IdChannels.GetOrAdd(id, key =>
+            string channel = _idChannels.GetOrAdd(id, key =>
             {
                 IEnumerable<MeterItem> items = GetIdChannelsAsync(auth).GetAwaiter().GetResult();
 
@@ -310,7 +310,7 @@ namespace VelraTro.Security.Hardware.TuoQiang
 
             if (string.IsNullOrWhiteSpace(channel))
             {
-                _IdChannels.TryRemove(id, out _);
+                _idChannels.TryRemove(id, out _);
                 channel = id;
             }
             return channel;
@@ -328,11 +328,11 @@ namespace VelraTro.Security.Hardware.TuoQiang
 
         private async Task<bool> ExecuteAsync<TModel>(DeviceType type, string dataType, TModel model) where TModel : IHardwareEntity
         {
-            var servce = _provider.GetHardwareService(new DeviceModel { DeviceType = type, ProducerCode = ProviderName });
+            var service = _provider.GetHardwareService(new DeviceModel { DeviceType = type, ProducerCode = ProviderName });
             // The service result is cast to Task<object>, so the registered service must return
             // that type or the cast throws.
-            object obj = await (Task<object>)servce.ExecuteAsync(dataType, model);
-            return ((object)obj).ChangeType<bool>();
+            object obj = await (Task<object>)service.ExecuteAsync(dataType, model);
+            return obj.ChangeType<bool>();
         }
     }
 }
