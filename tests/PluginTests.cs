@@ -33,7 +33,7 @@ namespace VelraTro.Security.Hardware.TuoQiang.Tests
                 TuoQiangController controller = ActivatorUtilities.CreateInstance<TuoQiangController>(scope.ServiceProvider);
                 controller.ControllerContext = new ControllerContext { HttpContext = new DefaultHttpContext() };
                 controller.HttpContext.Request.Body = new MemoryStream(Encoding.UTF8.GetBytes(body));
-                return ((ContentResult)await controller.WaterReadNotifyASync()).Content;
+                return ((ContentResult)await controller.WaterReadNotifyAsync()).Content;
             }
         }
 

@@ -27,7 +27,7 @@ namespace VelraTro.Security.Hardware.TuoQiang.Controllers
         }
 
         [HttpPost("WaterReadNotify")]
-        public async Task<IActionResult> WaterReadNotifyASync()
+        public async Task<IActionResult> WaterReadNotifyAsync()
         {
             try
             {
