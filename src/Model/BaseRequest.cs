@@ -29,7 +29,7 @@ namespace VelraTro.Security.Hardware.TuoQiang.Model
                     _timestamp = DateTime.Now.ToTicks();
                     // If the value has more than ten digits it is divided by 1000 one time. The
                     // result depends on what ToTicks returns.
-                    if (_timestamp > long.Parse("9999999999")) _timestamp /= 1000;
+                    if (_timestamp > 9999999999) _timestamp /= 1000;
                 }
                 return _timestamp.ToString();
             }
