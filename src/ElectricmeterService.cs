@@ -12,7 +12,7 @@ using VelraTro.Json;
 
 namespace VelraTro.Security.Hardware.TuoQiang
 {
-    [HardwareProducer("TuoQiang")]
+    [HardwareProducer(PullSubscriberService.ProviderName)]
     [HardwareVersion("1.0.0")]
     public class ElectricmeterService : ElectricmeterServiceBase
     {
